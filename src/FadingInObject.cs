@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using Time = UnityEngine.Time;
 
 namespace PerformantWorld
 {

@@ -9,6 +9,9 @@ namespace PerformantWorld;
 /**
  * Remembers the grass placed in each patch, so a patch walked back into is rebuilt from memory instead of being
  * generated again. Also sets how far away grass is drawn and how it thins out over that distance.
+ * What is remembered per patch is each grass species' instance matrices, in order, plus the loose objects
+ * with their position and rotation. Everything else stays fresh: the patch object, the placed objects and
+ * their renderers are created the usual way; only the values that describe what gets placed are reused.
  */
 internal static class GrassCache
 {

@@ -99,10 +99,12 @@ internal sealed class MeasureOverlay : MonoBehaviour
         }
 
         // Every frame is recorded, but the text is rebuilt only every half second.
-        history.Record(Time.unscaledDeltaTime);
+        history.Record(Time.unscaledDeltaTime, captureTiming: true);
 
         if (Time.unscaledTime < nextRefresh) return;
         nextRefresh = Time.unscaledTime + RefreshSeconds;
+        // Feature counters are rolled before the text is built, so each line shows its latest
+        // window.
         RollFeatureStats();
         RebuildText();
     }
@@ -174,6 +176,7 @@ internal sealed class MeasureOverlay : MonoBehaviour
         text.Append('\n');
         text.AppendFormat("{0:0} fps   {1:0.0} ms avg   {2:0.0} ms worst 1%   ({3:0}s)\n",
             history.FramesPerSecond, history.AverageMilliseconds, history.WorstMilliseconds, seconds);
+        text.Append(history.Bottleneck()).Append('\n');
 
         text.Append(ObjectChurn.Describe()).Append('\n');
         foreach (Feature feature in Features.All) text.Append(feature.OverlayLine).Append('\n');
@@ -201,6 +204,8 @@ internal sealed class MeasureOverlay : MonoBehaviour
         style ??= CreateStyle();
 
         Matrix4x4 previous = GUI.matrix;
+        // The game's UI scale multiplied by the player's extra scale. For example, 1.5 x 1.2
+        // gives 1.8.
         float scale = GameUiScale.Current() * overlayScale.Value;
         // The margin is scaled as well. With a scale of 1.5 the box sits 15 pixels from the
         // corner.

@@ -5,7 +5,8 @@ using UnityEngine;
 namespace PerformantWorld
 {
     // Counts the objects the game creates as it loads them, and works out how many were removed
-    // from how the number of loaded objects changed over the same window.
+    // from how the number of loaded objects changed over the same window. It is the easiest way to
+    // see what an area you just walked into is costing, without Unity's profiler.
     internal static class ObjectChurn
     {
         /// <summary>

@@ -3,6 +3,7 @@ using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace PerformantWorld
 {
@@ -11,7 +12,9 @@ namespace PerformantWorld
     // The game's cross fading between LOD levels lasts LODGroup.crossFadeAnimationDuration, which
     // this sets from the FadeSeconds setting while the feature is on. Each object created farther
     // than MinimumDistance from the camera gets a FadingInObject, which hides its LOD groups for a
-    // moment and then lets them fade in. Objects that already fade themselves in are left alone.
+    // moment and then lets them fade in. An object without LOD groups gets a temporary one over
+    // the renderers that can fade: a renderer fades only if every material it uses has a shader
+    // with the cross fade keyword. Objects that already fade themselves in are left alone.
     // Off means the game's own behaviour.
     internal static class ObjectFadeIn
     {

@@ -6,7 +6,8 @@ namespace PerformantWorld
 {
     // The perf console command: shows the features and their live status, and switches each one on
     // or off so a test can switch one and compare. The game reads the commands it lists when its
-    // terminal is set up, so this registers then.
+    // terminal is set up, so this registers then. Turning features off here shows what each one
+    // is worth, with no config editing and no restart.
     internal static class PerfCommand
     {
         internal const string Name = "perf";
@@ -38,7 +39,9 @@ namespace PerformantWorld
             return true;
         }
 
-        // Adds the command to the game's list each time a terminal is set up.
+        // Adds the command to the game's list each time a terminal is set up. TargetNames is passed
+        // as the option list so tab completion offers every target, including features registered
+        // later.
         private static void Register()
         {
             new Terminal.ConsoleCommand(

@@ -7,10 +7,13 @@ namespace PerformantWorld
 {
     // The plugin: binds every feature's settings, hands features over to other mods that already
     // do the same work, installs the patches and adds the measuring overlay.
+    // Each feature can be switched at runtime, from the overlay or with the perf console command,
+    // to compare it against the game without it.
     [BepInPlugin(Guid, Name, Version)]
-    [BepInDependency("com.drabevex.performantgrass", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.drabevex.performantterrain", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.drabevex.stablestructures", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ReplacedMods.GrassGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ReplacedMods.TerrainGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ReplacedMods.StructuresGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(FiresGhettoNetworking.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.Fire.FiresFixes", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.Fire.FiresEasyBakeMeshes", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.Fire.FiresAdminTerrain", BepInDependency.DependencyFlags.SoftDependency)]
@@ -43,19 +46,26 @@ namespace PerformantWorld
             ObjectFadeIn.BindSettings(Config);
             // Handovers run before patching, so a feature another mod already handles is
             // unavailable and never patched.
+            // When FGN is running it does the work of these three features, so they are left off
+            // here and the overlay says why. With FGN absent the plugin's versions run.
+            if (FiresGhettoNetworking.IsInstalled)
+            {
+                FiresGhettoNetworking.HandOver(FarAi.Feature, SettledStructures.Feature, SmoothLoading.Feature);
+            }
             FiresMods.HandOver();
             ClearAirMods.HandOver(FogCulling.Feature);
+            // All patches share one Harmony instance keyed by the plugin's GUID.
             var harmony = new Harmony(Guid);
             // These features replace earlier separate mods, and stay out while those are installed.
             PatchUnlessReplacedModInstalled(
-                harmony, GrassCache.Feature, "com.drabevex.performantgrass", "PerformantGrass",
+                harmony, GrassCache.Feature, ReplacedMods.GrassGuid, ReplacedMods.GrassName,
                 GrassCache.Patch);
             PatchUnlessReplacedModInstalled(
-                harmony, TerrainCache.Feature, "com.drabevex.performantterrain", "PerformantTerrain",
+                harmony, TerrainCache.Feature, ReplacedMods.TerrainGuid, ReplacedMods.TerrainName,
                 TerrainCache.Patch);
             PatchUnlessReplacedModInstalled(
-                harmony, SettledStructures.Feature, "com.drabevex.stablestructures",
-                "StableStructures", SettledStructures.Patch);
+                harmony, SettledStructures.Feature, ReplacedMods.StructuresGuid,
+                ReplacedMods.StructuresName, SettledStructures.Patch);
             // Features handed over above are skipped inside Patch.
             Patch(harmony, MinimapUploads.Feature, MinimapUploads.Patch);
             Patch(harmony, DistantLightFlicker.Feature, DistantLightFlicker.Patch);
@@ -78,7 +88,9 @@ namespace PerformantWorld
         }
 
         // Installs one feature's patches unless it's already unavailable. A patch that fails or
-        // doesn't connect turns the feature off with a warning.
+        // doesn't connect turns the feature off with a warning, rather than the whole mod, so
+        // everything else keeps its work. Patching by hand instead of the attribute keeps one
+        // file from being able to break the others.
         private static void Patch(
             Harmony harmony, Feature feature, System.Func<Harmony, bool> patch)
         {
@@ -104,11 +116,11 @@ namespace PerformantWorld
                 return;
             }
             Log.LogWarning("The game has changed; " + feature.Label + " is turned off.");
-            feature.MakeUnavailable("unavailable");
+            feature.MakeUnavailable(Feature.UnavailableAfterGameChange);
         }
 
         // A feature is left out rather than installed side by side with the mod it replaces, since
-        // the two would do the same job twice over.
+        // the two would patch the same methods and do the same job twice over.
         private static void PatchUnlessReplacedModInstalled(
             Harmony harmony, Feature feature, string oldGuid, string oldName,
             System.Func<Harmony, bool> patch)

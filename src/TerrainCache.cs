@@ -153,6 +153,12 @@ namespace PerformantWorld
             return null;
         }
 
+        // Only the world's own zones are kept; a distant LOD heightmap is never matched or kept.
+        private static bool Usable(Heightmap heightmap)
+        {
+            return Feature.IsActive && !IsDistantLod(heightmap);
+        }
+
         internal static bool BeforeCollisionRebuild(Heightmap heightmap)
         {
             // Any mark left from an earlier reuse is cleared first, so a rebuild that falls

@@ -1,0 +1,107 @@
+// Stand-in for the Unity engine (UnityEngine): colliders, rigid bodies and the physics calls the
+// game makes. Nothing is simulated; bodies keep the velocity given to them.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public static class Physics
+    {
+        private static readonly List<int> baked = new List<int>();
+
+        // The instance ids of the meshes baked so far, in order. Bakes may come from other threads.
+        public static int[] BakedMeshIds
+        {
+            get
+            {
+                lock (baked)
+                {
+                    return baked.ToArray();
+                }
+            }
+        }
+
+        public static void BakeMesh(int meshID, bool convex) =>
+            BakeMesh(meshID, convex, MeshCollider.DefaultCookingOptions);
+
+        // Prepares a mesh for collision, as the physics engine would; here the id is recorded.
+        public static void BakeMesh(int meshID, bool convex, MeshColliderCookingOptions cookingOptions)
+        {
+            lock (baked)
+            {
+                baked.Add(meshID);
+            }
+        }
+
+        internal static void Reset()
+        {
+            lock (baked)
+            {
+                baked.Clear();
+            }
+        }
+    }
+
+    [Flags]
+    public enum MeshColliderCookingOptions
+    {
+        None = 0,
+        CookForFasterSimulation = 2,
+        EnableMeshCleaning = 4,
+        WeldColocatedVertices = 8,
+        UseFastMidphase = 16,
+    }
+
+    public class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+    }
+
+    public class MeshCollider : Collider
+    {
+        internal const MeshColliderCookingOptions DefaultCookingOptions =
+            MeshColliderCookingOptions.CookForFasterSimulation | MeshColliderCookingOptions.EnableMeshCleaning |
+            MeshColliderCookingOptions.WeldColocatedVertices | MeshColliderCookingOptions.UseFastMidphase;
+
+        public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
+        public MeshColliderCookingOptions cookingOptions { get; set; } = DefaultCookingOptions;
+    }
+
+    public enum ForceMode
+    {
+        Force = 0,
+        Impulse = 1,
+        VelocityChange = 2,
+        Acceleration = 5,
+    }
+
+    public class Rigidbody : Component
+    {
+        public Vector3 linearVelocity { get; set; }
+        public bool useGravity { get; set; } = true;
+        public bool isKinematic { get; set; }
+        public float mass { get; set; } = 1f;
+
+        // Changes the velocity at once: a force or acceleration acts over this frame's deltaTime.
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+        {
+            float massOrOne = mass > 0f ? mass : 1f;
+            switch (mode)
+            {
+                case ForceMode.Force:
+                    linearVelocity += force / massOrOne * Time.deltaTime;
+                    break;
+                case ForceMode.Acceleration:
+                    linearVelocity += force * Time.deltaTime;
+                    break;
+                case ForceMode.Impulse:
+                    linearVelocity += force / massOrOne;
+                    break;
+                default:
+                    linearVelocity += force;
+                    break;
+            }
+        }
+    }
+}

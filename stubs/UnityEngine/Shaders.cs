@@ -1,0 +1,148 @@
+// Stand-in for the Unity engine (UnityEngine, UnityEngine.Rendering): materials and shaders. A
+// shader is made by the host with its name, the keywords it declares and its properties; a
+// material keeps the property values set on it.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public class Shader : Object
+    {
+        private static readonly (string name, ShaderPropertyType type)[] NoProperties = new (string, ShaderPropertyType)[0];
+
+        private readonly HashSet<string> keywords;
+        private readonly (string name, ShaderPropertyType type)[] properties;
+
+        public Shader(string name, string[] keywords = null, (string name, ShaderPropertyType type)[] properties = null)
+        {
+            this.name = name;
+            this.keywords = new HashSet<string>(keywords ?? new string[0]);
+            this.properties = properties != null ? ((string, ShaderPropertyType)[])properties.Clone() : NoProperties;
+        }
+
+        // The first live shader of that name.
+        public static Shader Find(string name)
+        {
+            foreach (Shader shader in FindObjectsByType<Shader>(FindObjectsSortMode.InstanceID))
+            {
+                if (shader.name == name)
+                {
+                    return shader;
+                }
+            }
+            return null;
+        }
+
+        public LocalKeywordSpace keywordSpace => new LocalKeywordSpace(keywords);
+
+        public int GetPropertyCount() => properties.Length;
+
+        public string GetPropertyName(int propertyIndex) => properties[propertyIndex].name;
+
+        public ShaderPropertyType GetPropertyType(int propertyIndex) => properties[propertyIndex].type;
+
+        public int FindPropertyIndex(string propertyName) =>
+            Array.FindIndex(properties, property => property.name == propertyName);
+    }
+
+    public class Material : Object
+    {
+        private Dictionary<string, float> floats = new Dictionary<string, float>();
+        private Dictionary<string, Color> colors = new Dictionary<string, Color>();
+        private Dictionary<string, Vector4> vectors = new Dictionary<string, Vector4>();
+        private Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
+
+        public Material(Shader shader)
+        {
+            this.shader = shader;
+            name = shader != null ? shader.name : "";
+        }
+
+        // A copy with the same shader and property values.
+        public Material(Material source)
+        {
+            shader = source.shader;
+            name = source.name;
+            enableInstancing = source.enableInstancing;
+            floats = new Dictionary<string, float>(source.floats);
+            colors = new Dictionary<string, Color>(source.colors);
+            vectors = new Dictionary<string, Vector4>(source.vectors);
+            textures = new Dictionary<string, Texture>(source.textures);
+        }
+
+        public Shader shader { get; set; }
+
+        public bool enableInstancing { get; set; }
+
+        // Whether the shader has the property, or a value was set on the material for it.
+        public bool HasProperty(string name) =>
+            (shader != null && shader.FindPropertyIndex(name) >= 0) || floats.ContainsKey(name) ||
+            colors.ContainsKey(name) || vectors.ContainsKey(name) || textures.ContainsKey(name);
+
+        // Values never set read as zero, black or none.
+        public float GetFloat(string name) => floats.TryGetValue(name, out float value) ? value : 0f;
+        public void SetFloat(string name, float value) => floats[name] = value;
+        public int GetInt(string name) => (int)GetFloat(name);
+        public void SetInt(string name, int value) => SetFloat(name, value);
+        public Color GetColor(string name) => colors.TryGetValue(name, out Color value) ? value : new Color(0f, 0f, 0f, 0f);
+        public void SetColor(string name, Color value) => colors[name] = value;
+        public Vector4 GetVector(string name) => vectors.TryGetValue(name, out Vector4 value) ? value : Vector4.zero;
+        public void SetVector(string name, Vector4 value) => vectors[name] = value;
+        public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture value) ? value : null;
+        public void SetTexture(string name, Texture value) => textures[name] = value;
+
+        internal override void AfterShallowCopy()
+        {
+            floats = new Dictionary<string, float>(floats);
+            colors = new Dictionary<string, Color>(colors);
+            vectors = new Dictionary<string, Vector4>(vectors);
+            textures = new Dictionary<string, Texture>(textures);
+        }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShaderPropertyType
+    {
+        Color,
+        Vector,
+        Float,
+        Range,
+        Texture,
+        Int,
+    }
+
+    // The keywords a shader declares.
+    public readonly struct LocalKeywordSpace
+    {
+        private readonly HashSet<string> declared;
+
+        internal LocalKeywordSpace(HashSet<string> declared)
+        {
+            this.declared = declared;
+        }
+
+        public uint keywordCount => (uint)(declared?.Count ?? 0);
+
+        public string[] keywordNames => declared != null ? new List<string>(declared).ToArray() : new string[0];
+
+        // A keyword the shader doesn't declare comes back not valid.
+        public LocalKeyword FindKeyword(string name) =>
+            new LocalKeyword(name, declared != null && declared.Contains(name));
+    }
+
+    public readonly struct LocalKeyword
+    {
+        internal LocalKeyword(string name, bool isValid)
+        {
+            this.name = name;
+            this.isValid = isValid;
+        }
+
+        public string name { get; }
+
+        public bool isValid { get; }
+    }
+}
