@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+// The plugin keeps its state in statics, as a plugin does in the one game process it lives in, so
+// tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PerformantWorld.Tests;
+
+// Each test starts from an empty engine with nothing installed and nothing patched, then loads the
+// plugin as the loader does and builds the example's world.
+public abstract class PluginTest : IDisposable
+{
+    protected World World;
+
+    // What the plugin logged: the loader's log sources write to the console.
+    protected readonly StringWriter Log = new StringWriter();
+    private readonly TextWriter console = Console.Out;
+
+    protected PluginTest()
+    {
+        Console.SetOut(Log);
+        new Harmony(PerformantWorldPlugin.Guid).UnpatchAll(PerformantWorldPlugin.Guid);
+        EngineLoop.Reset();
+        Chainloader.PluginInfos.Clear();
+        Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "performantworld-tests", Guid.NewGuid().ToString());
+        Features.All.Clear();
+        Features.AllOff = false;
+        // Counted while patching, which the game does once per process.
+        SetStatic(typeof(SmoothLoading), "divisorsReplaced", 0);
+        SetStatic(typeof(MinimapUploads), "applyCallsReplaced", 0);
+    }
+
+    protected static string ConfigFile => Path.Combine(Paths.ConfigPath, PerformantWorldPlugin.Guid + ".cfg");
+
+    protected World Load(params string[] installedMods)
+    {
+        Program.LoadPlugin(installedMods);
+        World = World.Build();
+        return World;
+    }
+
+    protected static void SetStatic(Type type, string field, object value) =>
+        AccessTools.Field(type, field).SetValue(null, value);
+
+    protected static T Private<T>(object instance, string field) => Traverse.Create(instance).Field<T>(field).Value;
+
+    public void Dispose()
+    {
+        World?.Close();
+        Console.SetOut(console);
+    }
+}
