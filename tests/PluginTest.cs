@@ -35,6 +35,10 @@ public abstract class PluginTest : IDisposable
         // Counted while patching, which the game does once per process.
         SetStatic(typeof(SmoothLoading), "divisorsReplaced", 0);
         SetStatic(typeof(MinimapUploads), "applyCallsReplaced", 0);
+        // Kept across loads in the one game process, whose clock only moves forward.
+        SetStatic(typeof(FogCulling), "nextRefresh", 0f);
+        SetStatic(typeof(GpuInstancing), "applied", false);
+        ((System.Collections.Generic.HashSet<Material>)AccessTools.Field(typeof(GpuInstancing), "changedMaterials").GetValue(null)).Clear();
     }
 
     protected static string ConfigFile => Path.Combine(Paths.ConfigPath, PerformantWorldPlugin.Guid + ".cfg");
