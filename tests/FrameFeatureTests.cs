@@ -13,9 +13,6 @@ namespace PerformantWorld.Tests;
 // and fade in, each working on the stand-ins as the game and the engine drive them.
 public class FrameFeatureTests : PluginTest
 {
-    private static ConfigEntry<T> Setting<T>(Type feature, string field) =>
-        (ConfigEntry<T>)AccessTools.Field(feature, field).GetValue(null);
-
     private static void Switch(string feature, bool on) => Features.Find(feature).Enabled.Value = on;
 
     // ----- 15. Light flicker -----

@@ -39,6 +39,15 @@ public abstract class PluginTest : IDisposable
         SetStatic(typeof(FogCulling), "nextRefresh", 0f);
         SetStatic(typeof(GpuInstancing), "applied", false);
         ((System.Collections.Generic.HashSet<Material>)AccessTools.Field(typeof(GpuInstancing), "changedMaterials").GetValue(null)).Clear();
+        SetStatic(typeof(MinimapUploads), "nextUploadTime", 0f);
+        SetStatic(typeof(MinimapUploads), "uploadWaiting", false);
+        SetStatic(typeof(SettledStructures), "nextStatsWindow", 0f);
+        SetStatic(typeof(GrassCache), "nextStatsWindow", 0f);
+        // Closing a world in the game destroys its pieces; here the engine only forgets them.
+        ((System.Collections.IDictionary)AccessTools.Field(typeof(SettledStructures), "states").GetValue(null)).Clear();
+        ((System.Collections.IDictionary)AccessTools.Field(typeof(SettledStructures), "grid").GetValue(null)).Clear();
+        Heightmap.ClearTerrainEdits();
+        ClutterSystem.m_settingsQuality = ClutterSystem.Quality.High;
     }
 
     protected static string ConfigFile => Path.Combine(Paths.ConfigPath, PerformantWorldPlugin.Guid + ".cfg");
@@ -52,6 +61,9 @@ public abstract class PluginTest : IDisposable
 
     protected static void SetStatic(Type type, string field, object value) =>
         AccessTools.Field(type, field).SetValue(null, value);
+
+    protected static BepInEx.Configuration.ConfigEntry<T> Setting<T>(Type feature, string field) =>
+        (BepInEx.Configuration.ConfigEntry<T>)AccessTools.Field(feature, field).GetValue(null);
 
     protected static T Private<T>(object instance, string field) => Traverse.Create(instance).Field<T>(field).Value;
 
