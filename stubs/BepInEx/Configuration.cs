@@ -397,9 +397,6 @@ namespace BepInEx.Configuration
         // The main key went down this frame with every modifier held.
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
 
-        // The main key and every modifier are held.
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
-
         // Such as "F7", or "F7 + LeftShift".
         public string Serialize() => MainKey == KeyCode.None ? "None" : string.Join(" + ", keys);
 

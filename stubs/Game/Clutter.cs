@@ -92,8 +92,6 @@ public class ClutterSystem : MonoBehaviour
         ClearAll();
     }
 
-    public Quality GetQuality() => m_quality;
-
     public int GetPatchCount() => m_patches.Count;
 
     // Lays out the patches near the camera that are missing (one new one a frame), and drops the

@@ -184,7 +184,6 @@ public class LodFadeInOut : MonoBehaviour
 // are all gone at m_lodMaxDistance from the camera.
 public class InstanceRenderer : MonoBehaviour
 {
-    public Mesh m_mesh;
     public Material m_material;
     public bool m_useLod;
     public float m_lodMinDistance = 5f;
@@ -192,14 +191,12 @@ public class InstanceRenderer : MonoBehaviour
 
     private Matrix4x4[] m_instances = new Matrix4x4[16];
     private int m_instanceCount;
-    private int m_drawnCount;
 
     private void Awake()
     {
         // A copy made from a prefab starts empty, with an array of its own.
         m_instances = new Matrix4x4[16];
         m_instanceCount = 0;
-        m_drawnCount = 0;
     }
 
     public void AddInstance(Matrix4x4 instance)
@@ -218,28 +215,4 @@ public class InstanceRenderer : MonoBehaviour
     }
 
     public int GetInstanceCount() => m_instanceCount;
-
-    // How many copies the last frame drew.
-    public int GetDrawnCount() => m_drawnCount;
-
-    private void Update()
-    {
-        if (!m_useLod)
-        {
-            m_drawnCount = m_instanceCount;
-            return;
-        }
-        Camera camera = Utils.GetMainCamera();
-        if (camera == null)
-        {
-            m_drawnCount = 0;
-            return;
-        }
-        float distance = (camera.transform.position - transform.position).magnitude;
-        float span = m_lodMaxDistance - m_lodMinDistance;
-        float share = span > 0f
-            ? 1f - Mathf.Clamp01((distance - m_lodMinDistance) / span)
-            : (distance <= m_lodMaxDistance ? 1f : 0f);
-        m_drawnCount = Mathf.RoundToInt(m_instanceCount * share);
-    }
 }

@@ -109,17 +109,6 @@ public class Minimap : MonoBehaviour
         }
     }
 
-    public bool IsExplored(Vector3 point)
-    {
-        int x = WorldToPixel(point.x);
-        int y = WorldToPixel(point.z);
-        if (x < 0 || y < 0 || x >= m_textureSize || y >= m_textureSize)
-        {
-            return false;
-        }
-        return m_explored[y * m_textureSize + x];
-    }
-
     private int WorldToPixel(float coordinate)
     {
         return Mathf.FloorToInt(coordinate / m_pixelSize) + m_textureSize / 2;

@@ -135,8 +135,6 @@ public class WearNTear : MonoBehaviour
 
     public float GetSupport() => m_support;
 
-    public static List<WearNTear> GetAllInstances() => s_allInstances;
-
     private List<WearNTear> FindNeighbours()
     {
         var found = new List<WearNTear>();

@@ -226,10 +226,6 @@ public class Heightmap : MonoBehaviour
         return transform.position - new Vector3(half, 0f, half);
     }
 
-    public bool IsBuilt() => !m_buildPending;
-
-    public static List<Heightmap> GetAllHeightmaps() => s_heightmaps;
-
     // The world's ground: gentle hills, with the edits made so far.
     public static float GetGroundHeight(Vector3 point)
     {

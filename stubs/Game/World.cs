@@ -74,8 +74,6 @@ public class ZNet : MonoBehaviour
 
     public void AddPeer(ZNetPeer peer) => m_peers.Add(peer);
 
-    public void RemovePeer(ZNetPeer peer) => m_peers.Remove(peer);
-
     // Where this machine is in the world: its player, else its camera.
     public Vector3 GetReferencePosition()
     {
@@ -184,8 +182,6 @@ public class ZNetScene : MonoBehaviour
     {
         m_waiting.Add(zdo);
     }
-
-    public int GetWaitingCount() => m_waiting.Count;
 
     public GameObject GetPrefab(string name)
     {
@@ -333,11 +329,6 @@ public class Player : Character
             transform.position = m_teleportTarget;
             m_teleporting = false;
         }
-    }
-
-    public void SetLocalPlayer()
-    {
-        m_localPlayer = this;
     }
 
     // Goes to the position after the teleport's loading time.

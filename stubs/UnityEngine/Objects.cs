@@ -180,8 +180,6 @@ namespace UnityEngine
 
         public static void Destroy(Object obj, float t) => Destroy(obj);
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
         internal virtual void DestroyNow()
         {
             MarkDestroyed();
@@ -668,8 +666,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-
-        public bool isActiveAndEnabled => enabled && gameObject != null && gameObject.activeInHierarchy;
     }
 
     // Awake, Start, Update, LateUpdate, OnGUI and OnDestroy are found by name on the concrete type
@@ -694,10 +690,6 @@ namespace UnityEngine
         }
 
         public Transform root => parentTransform == null ? this : parentTransform.root;
-
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
 
         public Transform Find(string childName)
         {
@@ -790,10 +782,6 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
 
         public Vector3 InverseTransformPoint(Vector3 point) => worldToLocalMatrix.MultiplyPoint3x4(point);
-
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         // Parents without moving anything or waking anyone, for cloning.
         internal void AttachTo(Transform newParent)

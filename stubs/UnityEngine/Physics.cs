@@ -9,18 +9,6 @@ namespace UnityEngine
     {
         private static readonly List<int> baked = new List<int>();
 
-        // The instance ids of the meshes baked so far, in order. Bakes may come from other threads.
-        public static int[] BakedMeshIds
-        {
-            get
-            {
-                lock (baked)
-                {
-                    return baked.ToArray();
-                }
-            }
-        }
-
         public static void BakeMesh(int meshID, bool convex) =>
             BakeMesh(meshID, convex, MeshCollider.DefaultCookingOptions);
 
@@ -68,40 +56,9 @@ namespace UnityEngine
         public MeshColliderCookingOptions cookingOptions { get; set; } = DefaultCookingOptions;
     }
 
-    public enum ForceMode
-    {
-        Force = 0,
-        Impulse = 1,
-        VelocityChange = 2,
-        Acceleration = 5,
-    }
-
     public class Rigidbody : Component
     {
         public Vector3 linearVelocity { get; set; }
         public bool useGravity { get; set; } = true;
-        public bool isKinematic { get; set; }
-        public float mass { get; set; } = 1f;
-
-        // Changes the velocity at once: a force or acceleration acts over this frame's deltaTime.
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            float massOrOne = mass > 0f ? mass : 1f;
-            switch (mode)
-            {
-                case ForceMode.Force:
-                    linearVelocity += force / massOrOne * Time.deltaTime;
-                    break;
-                case ForceMode.Acceleration:
-                    linearVelocity += force * Time.deltaTime;
-                    break;
-                case ForceMode.Impulse:
-                    linearVelocity += force / massOrOne;
-                    break;
-                default:
-                    linearVelocity += force;
-                    break;
-            }
-        }
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine
         private float[] cullDistances = new float[LayerCount];
 
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
 
         // Per layer distance beyond which that layer isn't drawn; 0 means the far clip plane. Copied
@@ -168,11 +167,7 @@ namespace UnityEngine
             set => meshUv = value != null ? (Vector2[])value.Clone() : new Vector2[0];
         }
 
-        public int vertexCount => meshVertices.Length;
-
         public Bounds bounds { get; set; }
-
-        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
 
         public void SetTriangles(List<int> inTriangles, int submesh) => triangles = inTriangles.ToArray();
 
@@ -242,7 +237,6 @@ namespace UnityEngine
         public Vector3 localReferencePoint { get; set; }
         public LODFadeMode fadeMode { get; set; }
         public bool animateCrossFading { get; set; }
-        public int lodCount => lods.Length;
 
         // The level ForceLOD asked for; -1 when none is forced.
         public int forcedLod { get; private set; } = -1;
@@ -351,11 +345,7 @@ namespace UnityEngine
         // How many times the pixels were uploaded to the graphics card.
         public int ApplyCount;
 
-        public Color GetPixel(int x, int y) => pixels[Index(x, y)];
-
         public void SetPixel(int x, int y, Color color) => pixels[Index(x, y)] = color;
-
-        public Color[] GetPixels() => (Color[])pixels.Clone();
 
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
 
@@ -446,22 +436,6 @@ namespace UnityEngine
         }
 
         public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] ?? "" : "";
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (string layerName in layerNames)
-            {
-                int layer = NameToLayer(layerName);
-                if (layer >= 0)
-                {
-                    mask |= 1 << layer;
-                }
-            }
-            return mask;
-        }
     }
 
     // Milliseconds spent on one frame, as the timing query reports them.

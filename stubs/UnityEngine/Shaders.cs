@@ -41,9 +41,6 @@ namespace UnityEngine
         public string GetPropertyName(int propertyIndex) => properties[propertyIndex].name;
 
         public ShaderPropertyType GetPropertyType(int propertyIndex) => properties[propertyIndex].type;
-
-        public int FindPropertyIndex(string propertyName) =>
-            Array.FindIndex(properties, property => property.name == propertyName);
     }
 
     public class Material : Object
@@ -75,22 +72,13 @@ namespace UnityEngine
 
         public bool enableInstancing { get; set; }
 
-        // Whether the shader has the property, or a value was set on the material for it.
-        public bool HasProperty(string name) =>
-            (shader != null && shader.FindPropertyIndex(name) >= 0) || floats.ContainsKey(name) ||
-            colors.ContainsKey(name) || vectors.ContainsKey(name) || textures.ContainsKey(name);
-
         // Values never set read as zero, black or none.
         public float GetFloat(string name) => floats.TryGetValue(name, out float value) ? value : 0f;
         public void SetFloat(string name, float value) => floats[name] = value;
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetInt(string name, int value) => SetFloat(name, value);
         public Color GetColor(string name) => colors.TryGetValue(name, out Color value) ? value : new Color(0f, 0f, 0f, 0f);
         public void SetColor(string name, Color value) => colors[name] = value;
         public Vector4 GetVector(string name) => vectors.TryGetValue(name, out Vector4 value) ? value : Vector4.zero;
-        public void SetVector(string name, Vector4 value) => vectors[name] = value;
         public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture value) ? value : null;
-        public void SetTexture(string name, Texture value) => textures[name] = value;
 
         internal override void AfterShallowCopy()
         {
@@ -123,10 +111,6 @@ namespace UnityEngine.Rendering
         {
             this.declared = declared;
         }
-
-        public uint keywordCount => (uint)(declared?.Count ?? 0);
-
-        public string[] keywordNames => declared != null ? new List<string>(declared).ToArray() : new string[0];
 
         // A keyword the shader doesn't declare comes back not valid.
         public LocalKeyword FindKeyword(string name) =>
