@@ -179,15 +179,7 @@ public class Terminal : MonoBehaviour
     {
         public readonly string Command;
         public readonly string Description;
-        public readonly bool IsCheat;
-        public readonly bool IsNetwork;
-        public readonly bool OnlyServer;
         public readonly bool IsSecret;
-        public readonly bool AllowInDevBuild;
-        public readonly bool RemoteCommand;
-        public readonly bool AlwaysRefreshTabOptions;
-        public readonly bool OnlyAdmin;
-        public readonly bool RemoteAllowed;
 
         private readonly ConsoleEvent m_action;
         private readonly ConsoleOptionsFetcher m_tabOptionsFetcher;
@@ -200,16 +192,8 @@ public class Terminal : MonoBehaviour
             Command = command;
             Description = description;
             m_action = action;
-            IsCheat = isCheat;
-            IsNetwork = isNetwork;
-            OnlyServer = onlyServer;
             IsSecret = isSecret;
-            AllowInDevBuild = allowInDevBuild;
-            RemoteCommand = remoteCommand;
             m_tabOptionsFetcher = optionsFetcher;
-            AlwaysRefreshTabOptions = alwaysRefreshTabOptions;
-            OnlyAdmin = onlyAdmin;
-            RemoteAllowed = remoteAllowed;
             commands[command.ToLowerInvariant()] = this;
         }
 

@@ -7,12 +7,12 @@ using UnityEngine;
 
 public class WearNTear : MonoBehaviour
 {
-    public enum MaterialType
-    {
-        Wood,
-        Stone,
-        Iron,
-    }
+    // A wooden piece's support: full on the ground, the least that holds it up, and what a step up
+    // or a step aside costs.
+    private const float MaxSupport = 100f;
+    private const float MinSupport = 10f;
+    private const float VerticalLoss = 12.5f;
+    private const float HorizontalLoss = 20f;
 
     // Seconds between two support checks of a piece.
     private const float SupportInterval = 0.5f;
@@ -25,7 +25,6 @@ public class WearNTear : MonoBehaviour
 
     private static readonly List<WearNTear> s_allInstances = new List<WearNTear>();
 
-    public MaterialType m_materialType = MaterialType.Wood;
     public float m_health = 100f;
 
     // Whether a piece without support wears down.
@@ -43,7 +42,7 @@ public class WearNTear : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_supportNeighbours = null;
-        m_support = GetMaxSupport();
+        m_support = MaxSupport;
         m_supportTimer = Random.Range(0f, SupportInterval);
         // A networked piece is live once it has its data (a prefab never is).
         m_live = m_nview == null || m_nview.GetZDO() != null;
@@ -99,7 +98,7 @@ public class WearNTear : MonoBehaviour
     // the loss for that step.
     private void UpdateSupport()
     {
-        float max = GetMaxSupport();
+        float max = MaxSupport;
         Vector3 position = transform.position;
         if (position.y - Heightmap.GetGroundHeight(position) <= GroundDistance)
         {
@@ -125,13 +124,13 @@ public class WearNTear : MonoBehaviour
             }
             float across = Mathf.Sqrt(offset.x * offset.x + offset.z * offset.z);
             bool under = -offset.y > across;
-            float passed = other.m_support - (under ? GetVerticalLoss() : GetHorizontalLoss());
+            float passed = other.m_support - (under ? VerticalLoss : HorizontalLoss);
             best = Mathf.Max(best, passed);
         }
         m_support = Mathf.Clamp(best, 0f, max);
     }
 
-    public bool HaveSupport() => m_support >= GetMinSupport();
+    public bool HaveSupport() => m_support >= MinSupport;
 
     public float GetSupport() => m_support;
 
@@ -152,65 +151,9 @@ public class WearNTear : MonoBehaviour
     // A piece built or removed changes what its neighbours rest on.
     private void ClearNeighboursSupport()
     {
-        float reach = TouchDistance * TouchDistance;
-        foreach (WearNTear other in s_allInstances.ToArray())
+        foreach (WearNTear other in FindNeighbours())
         {
-            if (other != null && other != this && (other.transform.position - transform.position).sqrMagnitude <= reach)
-            {
-                other.ClearCachedSupport();
-            }
-        }
-    }
-
-    private float GetMaxSupport()
-    {
-        switch (m_materialType)
-        {
-            case MaterialType.Stone:
-                return 1000f;
-            case MaterialType.Iron:
-                return 1500f;
-            default:
-                return 100f;
-        }
-    }
-
-    private float GetMinSupport()
-    {
-        switch (m_materialType)
-        {
-            case MaterialType.Stone:
-                return 100f;
-            case MaterialType.Iron:
-                return 20f;
-            default:
-                return 10f;
-        }
-    }
-
-    private float GetVerticalLoss()
-    {
-        switch (m_materialType)
-        {
-            case MaterialType.Stone:
-                return 125f;
-            case MaterialType.Iron:
-                return 1500f / 20f;
-            default:
-                return 12.5f;
-        }
-    }
-
-    private float GetHorizontalLoss()
-    {
-        switch (m_materialType)
-        {
-            case MaterialType.Stone:
-                return 1000f;
-            case MaterialType.Iron:
-                return 1500f / 20f;
-            default:
-                return 20f;
+            other.ClearCachedSupport();
         }
     }
 }
