@@ -48,6 +48,9 @@ namespace PerformantWorld
             nextSlot = 0;
             recordedFrames = 0;
             framesInWindow = 0;
+            FramesPerSecond = 0f;
+            AverageMilliseconds = 0f;
+            WorstMilliseconds = 0f;
         }
 
         internal void Record(float seconds, bool captureTiming)

@@ -566,18 +566,18 @@ internal static class TerrainChangedPatch
 [HarmonyPatch(typeof(ClutterSystem), "GeneratePatch")]
 internal static class ClutterGeneratePatchPatch
 {
-    /** The __state keeps the caller's flag, which the Postfix restores when the patch was replayed. */
+    /** The __state keeps the caller's flag, which the Postfix restores when the patch was replayed or nothing was built. */
     private static void Prefix(ClutterSystem __instance, Vector2Int p, ref bool generated, out bool __state)
     {
-        // A cached patch enters GeneratePatch with generated set to false. A replay gives the
-        // caller's value back in the Postfix.
+        // A cached patch enters GeneratePatch with generated set to false. A replay, or a cached
+        // patch already shown, gives the caller's value back in the Postfix.
         __state = generated;
         if (GrassCache.Has(__instance, p)) generated = false;
     }
 
     private static void Postfix(ref bool generated, bool __state)
     {
-        if (GrassCache.WasReplayed) generated = __state;
+        if (GrassCache.WasReplayed || !generated) generated = __state;
         // Reset every time, so a later GeneratePatch never sees a replay that belonged to another
         // patch.
         GrassCache.WasReplayed = false;

@@ -95,6 +95,20 @@ public class CacheFeatureTests : PluginTest
         Assert.Equal(first, Grass());
     }
 
+    [Fact]
+    public void Job11_RememberedPatchAlreadyShownKeepsTheGameToOneNewPatchAFrame()
+    {
+        Load();
+        CameraAt(4f, 4f);
+        Grow();
+        var shown = new HashSet<Vector2Int>(Patches().Keys);
+
+        CameraAt(12f, 4f); // a patch east: a new edge, the rest remembered and shown
+        World.Frames(1);
+
+        Assert.Single(Patches().Keys, id => !shown.Contains(id));
+    }
+
     [Theory]
     [InlineData("quality")]
     [InlineData("amount")]

@@ -119,7 +119,7 @@ public class ClutterSystem : MonoBehaviour
             FreePatch(id);
         }
 
-        // The ids in range, nearest first.
+        // The ids in range, shown or not, nearest first.
         m_tempIds.Clear();
         int reach = Mathf.CeilToInt(m_distance / size);
         int cameraX = Mathf.FloorToInt(cameraPosition.x / size);
@@ -129,7 +129,7 @@ public class ClutterSystem : MonoBehaviour
             for (int x = cameraX - reach; x <= cameraX + reach; x++)
             {
                 Vector2Int id = new Vector2Int(x, z);
-                if (!m_patches.ContainsKey(id) && Distance2D(PatchCenter(id), cameraPosition) <= m_distance)
+                if (Distance2D(PatchCenter(id), cameraPosition) <= m_distance)
                 {
                     m_tempIds.Add(id);
                 }
