@@ -202,7 +202,7 @@ namespace PerformantWorld
         {
             bool otherWriterSinceLastRefresh =
                 !Mathf.Approximately(QualitySettings.shadowDistance, appliedShadowDistance);
-            if ((gameShadowDistance == NotCaptured) | otherWriterSinceLastRefresh)
+            if (gameShadowDistance == NotCaptured || otherWriterSinceLastRefresh)
             {
                 gameShadowDistance = QualitySettings.shadowDistance;
             }

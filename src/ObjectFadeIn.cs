@@ -65,7 +65,7 @@ namespace PerformantWorld
                     "Objects that load closer than this many metres appear at once, like the game"
                     + " does.",
                     new AcceptableValueRange<float>(MinMinimumDistance, MaxMinimumDistance)));
-            Feature = Features.Register("fadein", "Fade in", enabled, () => Describe());
+            Feature = Features.Register("fadein", "Fade in", enabled, Describe);
             // Taken before Sync ever writes the global, so it holds the game's value that Sync
             // puts back when the feature is off.
             gameFadeSeconds = LODGroup.crossFadeAnimationDuration;

@@ -14,11 +14,11 @@ namespace PerformantWorld
     [BepInDependency(ReplacedMods.TerrainGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(ReplacedMods.StructuresGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(FiresGhettoNetworking.Guid, BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.Fire.FiresFixes", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.Fire.FiresEasyBakeMeshes", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.Fire.FiresAdminTerrain", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("ru.ivest.farlands", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("ru.ivest.weatheroverhaul", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(FiresMods.FixesGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(FiresMods.EasyBakeMeshesGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(FiresMods.AdminTerrainGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ClearAirMods.FarLandsGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ClearAirMods.WeatherOverhaulGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class PerformantWorldPlugin : BaseUnityPlugin
     {
         public const string Guid = "com.drabevex.performantworld";

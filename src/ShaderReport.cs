@@ -69,9 +69,8 @@ namespace PerformantWorld
           continue;
         }
 
-        Material[] materials = renderer.sharedMaterials;
         // A renderer using one shader on several materials is counted once per material.
-        foreach (Material material in materials)
+        foreach (Material material in renderer.sharedMaterials)
         {
           if (material == null || material.shader == null)
           {

@@ -304,10 +304,9 @@ namespace PerformantWorld
 
         private static void Keep(Heightmap heightmap, ulong heightsHash, Mesh collision, Mesh render)
         {
-            Transform transform = heightmap.transform;
             var entry = new Entry
             {
-                Position = transform.position,
+                Position = heightmap.transform.position,
                 Width = heightmap.m_width,
                 Scale = heightmap.m_scale,
                 HeightsHash = heightsHash,
