@@ -12,7 +12,7 @@ using Object = UnityEngine.Object;
 
 namespace PerformantWorld.Tests;
 
-// Jobs 11 to 14: grass cache, terrain cache, settled structures and minimap uploads, each through
+// The grass cache, terrain cache, settled structures and minimap uploads, each through
 // the plugin's own patches on the game stand-in's methods.
 public class CacheFeatureTests : PluginTest
 {
@@ -74,7 +74,7 @@ public class CacheFeatureTests : PluginTest
         Patches()[patch].Single(placed => placed.name.StartsWith(prefab)).GetComponent<InstanceRenderer>();
 
     [Fact]
-    public void Job11_GrassPatchGeneratedAgainIsReplayedFromMemory()
+    public void GrassPatchGeneratedAgainIsReplayedFromMemory()
     {
         Load();
         AddBush();
@@ -96,7 +96,7 @@ public class CacheFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job11_RememberedPatchAlreadyShownKeepsTheGameToOneNewPatchAFrame()
+    public void RememberedPatchAlreadyShownKeepsTheGameToOneNewPatchAFrame()
     {
         Load();
         CameraAt(4f, 4f);
@@ -113,7 +113,7 @@ public class CacheFeatureTests : PluginTest
     [InlineData("quality")]
     [InlineData("amount")]
     [InlineData("patch size")]
-    public void Job11_GrassMadeBeforeASettingChangeIsMadeAgain(string change)
+    public void GrassMadeBeforeASettingChangeIsMadeAgain(string change)
     {
         Load();
         CameraAt(4f, 4f);
@@ -142,7 +142,7 @@ public class CacheFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job11_ResetGrassForgetsOnlyThePatchesReachingTheArea()
+    public void ResetGrassForgetsOnlyThePatchesReachingTheArea()
     {
         Load();
         CameraAt(4f, 4f);
@@ -158,7 +158,7 @@ public class CacheFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job11_MaxCachedPatchesForgetsTheLeastRecentlyUsed()
+    public void MaxCachedPatchesForgetsTheLeastRecentlyUsed()
     {
         Load();
         Setting<int>(typeof(GrassCache), "maxPatches").Value = 100;
@@ -181,7 +181,7 @@ public class CacheFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job11_GrassDistanceSetsTheSystemsDistanceAndZeroGivesTheGamesBack()
+    public void GrassDistanceSetsTheSystemsDistanceAndZeroGivesTheGamesBack()
     {
         Load();
         CameraAt(4f, 4f);
@@ -201,7 +201,7 @@ public class CacheFeatureTests : PluginTest
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public void Job11_MatchAllGrassGivesGrassWithoutLodTheReferenceRangeScaled(bool match)
+    public void MatchAllGrassGivesGrassWithoutLodTheReferenceRangeScaled(bool match)
     {
         Load();
         GameObject moss = World.Prefab("Moss", new Shader("Custom/Grass"), typeof(InstanceRenderer));
@@ -230,7 +230,7 @@ public class CacheFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job11_GroundRegeneratedUnderRememberedPatchesResetsTheGrassThere()
+    public void GroundRegeneratedUnderRememberedPatchesResetsTheGrassThere()
     {
         Load();
         CameraAt(4f, 4f);
@@ -247,7 +247,7 @@ public class CacheFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job11_GrassOverlayLineCountsPatchesFromMemoryAndBuilt()
+    public void GrassOverlayLineCountsPatchesFromMemoryAndBuilt()
     {
         Load();
         MeasureOverlay.ShowOverlay.Value = true;
@@ -286,7 +286,7 @@ public class CacheFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job12_ZoneMadeAgainTakesTheKeptMeshes()
+    public void ZoneMadeAgainTakesTheKeptMeshes()
     {
         Load();
         World.Frames(1);
@@ -309,7 +309,7 @@ public class CacheFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job12_ZoneWhoseHeightsChangedIsRebuilt()
+    public void ZoneWhoseHeightsChangedIsRebuilt()
     {
         Load();
         World.Frames(1);
@@ -326,7 +326,7 @@ public class CacheFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job12_MaxCachedZonesDropsTheOldestWhoseMeshesGoOnceBaked()
+    public void MaxCachedZonesDropsTheOldestWhoseMeshesGoOnceBaked()
     {
         Load();
         Setting<int>(typeof(TerrainCache), "maxZones").Value = 8;
@@ -359,7 +359,7 @@ public class CacheFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job12_DistantLodZoneIsNeverKept()
+    public void DistantLodZoneIsNeverKept()
     {
         Load();
         Heightmap zone = Zone(0f, 500f, distantLod: true);
@@ -372,7 +372,7 @@ public class CacheFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job12_WorldClosingDropsEveryKeptZone()
+    public void WorldClosingDropsEveryKeptZone()
     {
         Load();
         World.Frames(1);
@@ -402,7 +402,7 @@ public class CacheFeatureTests : PluginTest
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public void Job13_SettledPieceStopsCheckingItsSupport(bool enabled)
+    public void SettledPieceStopsCheckingItsSupport(bool enabled)
     {
         Load();
         Features.Find("structures").Enabled.Value = enabled;
@@ -420,7 +420,7 @@ public class CacheFeatureTests : PluginTest
     [InlineData("piece destroyed near")]
     [InlineData("its cached support cleared")]
     [InlineData("neighbour's support changed")]
-    public void Job13_SettledPieceWakes(string cause)
+    public void SettledPieceWakes(string cause)
     {
         Load();
         WearNTear piece = Piece(200f, 200f);
@@ -450,7 +450,7 @@ public class CacheFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job13_UnsupportedPieceNeverSettles()
+    public void UnsupportedPieceNeverSettles()
     {
         Load();
         WearNTear piece = Piece(200f, 200f, above: 3f);
@@ -464,7 +464,7 @@ public class CacheFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job13_SettledPieceChecksAgainAfterAboutRecheckSeconds()
+    public void SettledPieceChecksAgainAfterAboutRecheckSeconds()
     {
         Load();
         Setting<float>(typeof(SettledStructures), "recheckSeconds").Value = 10f;
@@ -478,7 +478,7 @@ public class CacheFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job13_StructuresOverlayLineGivesChecksRunSkippedAndPiecesSettled()
+    public void StructuresOverlayLineGivesChecksRunSkippedAndPiecesSettled()
     {
         Load();
         MeasureOverlay.ShowOverlay.Value = true;
@@ -506,7 +506,7 @@ public class CacheFeatureTests : PluginTest
     [Theory]
     [InlineData(true, 2)]
     [InlineData(false, 55)]
-    public void Job14_ExploringUploadsTheFogAtMostOncePerInterval(bool enabled, int uploads)
+    public void ExploringUploadsTheFogAtMostOncePerInterval(bool enabled, int uploads)
     {
         Load();
         Features.Find("minimap").Enabled.Value = enabled;
@@ -520,7 +520,7 @@ public class CacheFeatureTests : PluginTest
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public void Job14_HeldBackUploadGoesUpAfterTheIntervalOrAtOnceOnTheBigMap(bool bigMap)
+    public void HeldBackUploadGoesUpAfterTheIntervalOrAtOnceOnTheBigMap(bool bigMap)
     {
         Load();
         Explore(10); // the first uploads, the other nine are held back

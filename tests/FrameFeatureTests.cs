@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 
 namespace PerformantWorld.Tests;
 
-// Jobs 15 to 21: light flicker, resting smoke, far AI, smooth loading, GPU instancing, fog culling
+// Light flicker, resting smoke, far AI, smooth loading, GPU instancing, fog culling
 // and fade in, each working on the stand-ins as the game and the engine drive them.
 public class FrameFeatureTests : PluginTest
 {
@@ -18,7 +18,7 @@ public class FrameFeatureTests : PluginTest
     // ----- 15. Light flicker -----
 
     [Fact]
-    public void Job15_FarLightStopsFlickering()
+    public void FarLightStopsFlickering()
     {
         Load();
         MeasureOverlay.ShowOverlay.Value = true;
@@ -38,7 +38,7 @@ public class FrameFeatureTests : PluginTest
     [Theory]
     [InlineData(30f, 0.2f)] // short-lived
     [InlineData(0f, 5f)] // still fading in
-    public void Job15_FarLightFlickersWhileShortLivedOrFadingIn(float ttl, float fadeIn)
+    public void FarLightFlickersWhileShortLivedOrFadingIn(float ttl, float fadeIn)
     {
         Load();
         var flash = new GameObject("flash");
@@ -64,7 +64,7 @@ public class FrameFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job16_RestingPuffIsNoLongerPushed()
+    public void RestingPuffIsNoLongerPushed()
     {
         Load();
         // Drifting at 5 cm/s, slower than RestSpeed, for longer than RestTime.
@@ -77,7 +77,7 @@ public class FrameFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job16_RestingPuffStillAgesFadesAfterItsTimeAndGoesAfterItsFade()
+    public void RestingPuffStillAgesFadesAfterItsTimeAndGoesAfterItsFade()
     {
         Load();
         Smoke puff = Puff(0f, false);
@@ -99,7 +99,7 @@ public class FrameFeatureTests : PluginTest
     [Theory]
     [InlineData(1f, false)] // moving
     [InlineData(0.05f, true)] // slow, but under gravity
-    public void Job16_MovingPuffOrOneUnderGravityIsLeftToTheGame(float drift, bool gravity)
+    public void MovingPuffOrOneUnderGravityIsLeftToTheGame(float drift, bool gravity)
     {
         Load();
         Rigidbody body = Puff(drift, gravity).GetComponent<Rigidbody>();
@@ -115,7 +115,7 @@ public class FrameFeatureTests : PluginTest
         World.Scene.CreateObject(new ZDO(prefab, new Vector3(x, 0f, 0f))).GetComponent<BaseAI>();
 
     [Fact]
-    public void Job17_FarCreatureThinksLessOftenWithTheSameTotalTime()
+    public void FarCreatureThinksLessOftenWithTheSameTotalTime()
     {
         Load();
         World.Scene.m_prefabs.Add(World.Prefab("Deer", World.FadingShader, typeof(ZNetView), typeof(Character), typeof(AnimalAI)));
@@ -135,7 +135,7 @@ public class FrameFeatureTests : PluginTest
     [InlineData("boss")]
     [InlineData("near player")]
     [InlineData("near peer")]
-    public void Job17_BossOrCreatureNearAPlayerThinksEveryUpdate(string why)
+    public void BossOrCreatureNearAPlayerThinksEveryUpdate(string why)
     {
         Load();
         if (why == "near player")
@@ -159,7 +159,7 @@ public class FrameFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job17_SwitchingFarAiOffHandsBackTheTimeStillOwed()
+    public void SwitchingFarAiOffHandsBackTheTimeStillOwed()
     {
         Load();
         BaseAI boar = Creature("Boar", 120f);
@@ -189,7 +189,7 @@ public class FrameFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job18_SmoothLoadingCreatesObjectsPerFrameHoweverLongTheQueue()
+    public void SmoothLoadingCreatesObjectsPerFrameHoweverLongTheQueue()
     {
         Load();
         Switch("loading", true);
@@ -201,7 +201,7 @@ public class FrameFeatureTests : PluginTest
     [InlineData("off")]
     [InlineData("no player")]
     [InlineData("teleporting")]
-    public void Job18_GamesOwnNumberWithNoPlayerWhileTeleportingOrOff(string when)
+    public void GamesOwnNumberWithNoPlayerWhileTeleportingOrOff(string when)
     {
         Load();
         Switch("loading", true);
@@ -228,7 +228,7 @@ public class FrameFeatureTests : PluginTest
         World.Scene.m_prefabs.SelectMany(prefab => prefab.GetComponent<MeshRenderer>().sharedMaterials).ToList();
 
     [Fact]
-    public void Job19_InstancingTurnsOnForThePrefabMaterialsAndTheOverlayCountsThem()
+    public void InstancingTurnsOnForThePrefabMaterialsAndTheOverlayCountsThem()
     {
         Load();
         MeasureOverlay.ShowOverlay.Value = true;
@@ -239,7 +239,7 @@ public class FrameFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job19_InstancingOffTurnsBackOnlyTheMaterialsItTurnedOn()
+    public void InstancingOffTurnsBackOnlyTheMaterialsItTurnedOn()
     {
         Load();
         Material already = World.Scene.GetPrefab("Rock").GetComponent<MeshRenderer>().sharedMaterial;
@@ -284,7 +284,7 @@ public class FrameFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job20_FogHidesWhatItCoversUntilItClears()
+    public void FogHidesWhatItCoversUntilItClears()
     {
         Load();
         Fog(FogMode.Linear, 100f);
@@ -306,7 +306,7 @@ public class FrameFeatureTests : PluginTest
     [InlineData(FogMode.ExponentialSquared, 0.05f, 2f, false, 85.84f)]
     // 20 m times 1.25 is nearer than MinimumDistance (40 m).
     [InlineData(FogMode.Linear, 20f, 1.25f, true, 40f)]
-    public void Job20_EachFogModeCutsAMarginPastSolidFogNeverNearerThanTheMinimum(
+    public void EachFogModeCutsAMarginPastSolidFogNeverNearerThanTheMinimum(
         FogMode mode, float densityOrEnd, float margin, bool cullShadows, float cut)
     {
         Load();
@@ -321,7 +321,7 @@ public class FrameFeatureTests : PluginTest
     [Theory]
     [InlineData("feature off")]
     [InlineData("no camera")]
-    public void Job20_CameraAndShadowDistancesComeBackWhenOffOrWithNoCamera(string when)
+    public void CameraAndShadowDistancesComeBackWhenOffOrWithNoCamera(string when)
     {
         Load();
         float[] own = new float[32];
@@ -352,7 +352,7 @@ public class FrameFeatureTests : PluginTest
     // ----- 21. Fade in -----
 
     [Fact]
-    public void Job21_FarObjectFadesInThenTheFadeGoes()
+    public void FarObjectFadesInThenTheFadeGoes()
     {
         Load();
         GameObject rock = World.Scene.CreateObject(new ZDO("Rock", new Vector3(50f, 0f, 0f)));
@@ -377,7 +377,7 @@ public class FrameFeatureTests : PluginTest
     [InlineData("teleporting")]
     [InlineData("fades itself")]
     [InlineData("cannot fade")]
-    public void Job21_ObjectAppearsAtOnceWhenNearLoadingFadingItselfOrUnableToFade(string why)
+    public void ObjectAppearsAtOnceWhenNearLoadingFadingItselfOrUnableToFade(string why)
     {
         Load();
         World.Scene.m_prefabs.Add(World.Prefab("Tree", World.FadingShader, typeof(ZNetView), typeof(LODGroup), typeof(LodFadeInOut)));
@@ -392,7 +392,7 @@ public class FrameFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job21_TemporaryGroupTakesOnlyTheRenderersThatCanFade()
+    public void TemporaryGroupTakesOnlyTheRenderersThatCanFade()
     {
         Load();
         GameObject cart = World.Prefab("Cart", World.FadingShader, typeof(ZNetView));
@@ -408,7 +408,7 @@ public class FrameFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job21_OwnLodGroupIsShownAtItsOwnPointAndKept()
+    public void OwnLodGroupIsShownAtItsOwnPointAndKept()
     {
         Load();
         GameObject tower = World.Prefab("Tower", World.FadingShader, typeof(ZNetView), typeof(LODGroup));
@@ -425,7 +425,7 @@ public class FrameFeatureTests : PluginTest
     }
 
     [Fact]
-    public void Job21_CrossFadeDurationFollowsFadeSecondsWhileOnAndTheGamesValueWhileOff()
+    public void CrossFadeDurationFollowsFadeSecondsWhileOnAndTheGamesValueWhileOff()
     {
         LODGroup.crossFadeAnimationDuration = 0.3f; // the game's own
         Load();

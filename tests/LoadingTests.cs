@@ -4,11 +4,11 @@ using Xunit;
 
 namespace PerformantWorld.Tests;
 
-// Jobs 1 to 3: loading the plugin, replaced mods, and hand-overs to other mods.
+// Loading the plugin, replaced mods, and hand-overs to other mods.
 public class LoadingTests : PluginTest
 {
     [Fact]
-    public void Job1_LoadingBindsSettingsPatchesFeaturesAndAddsTheOverlay()
+    public void LoadingBindsSettingsPatchesFeaturesAndAddsTheOverlay()
     {
         Load();
 
@@ -24,7 +24,7 @@ public class LoadingTests : PluginTest
     }
 
     [Fact]
-    public void Job2_AReplacedModStillInstalledKeepsItsFeatureOffAndUnpatched()
+    public void AReplacedModStillInstalledKeepsItsFeatureOffAndUnpatched()
     {
         Load("com.drabevex.performantgrass", "com.drabevex.performantterrain", "com.drabevex.stablestructures");
 
@@ -39,7 +39,7 @@ public class LoadingTests : PluginTest
     }
 
     [Fact]
-    public void Job3_FiresModsTakeTheirFeaturesAndTheFirstReasonIsKept()
+    public void FiresModsTakeTheirFeaturesAndTheFirstReasonIsKept()
     {
         Load(FiresMods.FixesGuid, FiresMods.EasyBakeMeshesGuid);
 
@@ -55,7 +55,7 @@ public class LoadingTests : PluginTest
     [Theory]
     [InlineData("off - FarLands installed", ClearAirMods.FarLandsGuid, ClearAirMods.WeatherOverhaulGuid)]
     [InlineData("off - WeatherOverhaul installed", ClearAirMods.WeatherOverhaulGuid)]
-    public void Job3_ModsThatChangeTheAirTakeFogCulling(string status, params string[] installed)
+    public void ModsThatChangeTheAirTakeFogCulling(string status, params string[] installed)
     {
         Load(installed);
 
@@ -63,7 +63,7 @@ public class LoadingTests : PluginTest
     }
 
     [Fact]
-    public void Job3_FgnTakesFarAiStructuresAndLoadingUnpatched()
+    public void FgnTakesFarAiStructuresAndLoadingUnpatched()
     {
         Load(FiresGhettoNetworking.Guid);
 
@@ -78,7 +78,7 @@ public class LoadingTests : PluginTest
     }
 
     [Fact]
-    public void Job1_APatchThatDoesNotConnectTurnsOnlyItsFeatureOff()
+    public void APatchThatDoesNotConnectTurnsOnlyItsFeatureOff()
     {
         // As if the game's loading code held the divisor twice: the one replacement expected no
         // longer matches.
@@ -92,7 +92,7 @@ public class LoadingTests : PluginTest
     }
 
     [Fact]
-    public void Job1_APatchThatThrowsTurnsOnlyItsFeatureOff()
+    public void APatchThatThrowsTurnsOnlyItsFeatureOff()
     {
         Load();
         Feature lights = Features.Find("lights");

@@ -6,14 +6,14 @@ using Xunit;
 
 namespace PerformantWorld.Tests;
 
-// Jobs 4 to 6, 10 and 22: the overlay, the compare key, the keys' move, the object count and a
+// The overlay, the compare key, the keys' move, the object count and a
 // feature whose per-frame step throws.
 public class OverlayTests : PluginTest
 {
     private string Shown => Assert.Single(GUI.Drawn);
 
     [Fact]
-    public void Job4_OverlayKeyShowsAndHidesItWithAFreshMeasurementEachTime()
+    public void OverlayKeyShowsAndHidesItWithAFreshMeasurementEachTime()
     {
         Load();
         World.Frames(60);
@@ -38,7 +38,7 @@ public class OverlayTests : PluginTest
     }
 
     [Fact]
-    public void Job4_FpsAverageAndWorstComeFromTheLastMeasureSeconds()
+    public void FpsAverageAndWorstComeFromTheLastMeasureSeconds()
     {
         Load();
         World.Press(KeyCode.F7);
@@ -55,7 +55,7 @@ public class OverlayTests : PluginTest
     [InlineData(8.0, 4.0, 14.0, "limit: graphics card")]
     [InlineData(14.0, 4.0, 8.0, "limit: CPU (game logic)")]
     [InlineData(5.0, 12.0, 6.0, "limit: CPU (preparing draws)")]
-    public void Job4_CpuGpuSplitNamesTheLimitingPart(double mainThread, double renderThread, double gpu, string limit)
+    public void CpuGpuSplitNamesTheLimitingPart(double mainThread, double renderThread, double gpu, string limit)
     {
         FrameTimingManager.Report(new FrameTiming
         {
@@ -69,7 +69,7 @@ public class OverlayTests : PluginTest
     }
 
     [Fact]
-    public void Job4_OverlayIsDrawnAtTheGameUiScaleTimesOverlayScale()
+    public void OverlayIsDrawnAtTheGameUiScaleTimesOverlayScale()
     {
         WriteConfig("[1 - Measure]", "OverlayScale = 1.2");
         Screen.width = 3840;
@@ -98,7 +98,7 @@ public class OverlayTests : PluginTest
     }
 
     [Fact]
-    public void Job5_CompareKeyTurnsEveryFeatureOffAndBackWithoutTouchingSettings()
+    public void CompareKeyTurnsEveryFeatureOffAndBackWithoutTouchingSettings()
     {
         Load();
         bool[] settings = Features.All.Select(feature => feature.Enabled.Value).ToArray();
@@ -116,7 +116,7 @@ public class OverlayTests : PluginTest
     [Theory]
     [InlineData("F9", "F7", "F8")]
     [InlineData("F10", "F8", "F10")]
-    public void Job6_OldDefaultKeysMoveAndAPairChosenByHandStays(string oldCompareKey, string overlayKey, string compareKey)
+    public void OldDefaultKeysMoveAndAPairChosenByHandStays(string oldCompareKey, string overlayKey, string compareKey)
     {
         WriteConfig("[1 - Measure]", "OverlayKey = F8", "CompareKey = " + oldCompareKey);
         Load();
@@ -127,7 +127,7 @@ public class OverlayTests : PluginTest
     }
 
     [Fact]
-    public void Job10_ObjectsCreatedAndRemovedPerSecondAndLoaded()
+    public void ObjectsCreatedAndRemovedPerSecondAndLoaded()
     {
         Load();
         World.Frames(60);
@@ -154,7 +154,7 @@ public class OverlayTests : PluginTest
     }
 
     [Fact]
-    public void Job22_AFeatureWhosePerFrameStepThrowsIsTurnedOffAndTheOthersGoOn()
+    public void AFeatureWhosePerFrameStepThrowsIsTurnedOffAndTheOthersGoOn()
     {
         WriteConfig("[12 - Fade In]", "FadeSeconds = 1.5");
         Load();

@@ -5,11 +5,11 @@ using Xunit;
 
 namespace PerformantWorld.Tests;
 
-// Jobs 7 to 9: the perf console command, perf shaders and perf terrain.
+// The perf console command, perf shaders and perf terrain.
 public class PerfCommandTests : PluginTest
 {
     [Fact]
-    public void Job7_PerfListsAndSwitchesFeaturesAndTheOverlay()
+    public void PerfListsAndSwitchesFeaturesAndTheOverlay()
     {
         Load();
 
@@ -31,7 +31,7 @@ public class PerfCommandTests : PluginTest
     }
 
     [Fact]
-    public void Job7_UnknownTargetListsTheKeysAndCompletionOffersEveryTarget()
+    public void UnknownTargetListsTheKeysAndCompletionOffersEveryTarget()
     {
         Load();
         string[] keys = Features.All.Select(feature => feature.Key).ToArray();
@@ -41,7 +41,7 @@ public class PerfCommandTests : PluginTest
     }
 
     [Fact]
-    public void Job8_PerfShadersListsTheMostUsedFirstWithWhetherEachFadesCutAt40()
+    public void PerfShadersListsTheMostUsedFirstWithWhetherEachFadesCutAt40()
     {
         Load();
         World.Frames(10);
@@ -64,7 +64,7 @@ public class PerfCommandTests : PluginTest
     }
 
     [Fact]
-    public void Job9_PerfTerrainListsTheTerrainShadersSettings()
+    public void PerfTerrainListsTheTerrainShadersSettings()
     {
         Load();
         World.Frames(2);
