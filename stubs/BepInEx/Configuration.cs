@@ -152,8 +152,6 @@ namespace BepInEx.Configuration
         // Raised after the value changed; setting the value it already has raises nothing.
         public event EventHandler SettingChanged;
 
-        public new T DefaultValue => (T)base.DefaultValue;
-
         // Kept within the acceptable values; a change is saved to the file.
         public T Value
         {

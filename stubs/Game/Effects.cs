@@ -80,7 +80,6 @@ public class Smoke : MonoBehaviour
 
     // Below zero until the puff starts fading.
     private float m_fadeTimer = -1f;
-    private bool m_counted;
 
     private void Awake()
     {
@@ -88,16 +87,11 @@ public class Smoke : MonoBehaviour
         m_time = 0f;
         m_fadeTimer = -1f;
         s_smoke.Add(this);
-        m_counted = true;
     }
 
     private void OnDestroy()
     {
-        if (m_counted)
-        {
-            s_smoke.Remove(this);
-            m_counted = false;
-        }
+        s_smoke.Remove(this);
     }
 
     private void Update()
@@ -184,7 +178,6 @@ public class LodFadeInOut : MonoBehaviour
 // are all gone at m_lodMaxDistance from the camera.
 public class InstanceRenderer : MonoBehaviour
 {
-    public Material m_material;
     public bool m_useLod;
     public float m_lodMinDistance = 5f;
     public float m_lodMaxDistance = 20f;
@@ -201,10 +194,6 @@ public class InstanceRenderer : MonoBehaviour
 
     public void AddInstance(Matrix4x4 instance)
     {
-        if (m_instances == null)
-        {
-            m_instances = new Matrix4x4[16];
-        }
         if (m_instanceCount == m_instances.Length)
         {
             var larger = new Matrix4x4[m_instances.Length * 2];

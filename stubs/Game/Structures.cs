@@ -98,11 +98,10 @@ public class WearNTear : MonoBehaviour
     // the loss for that step.
     private void UpdateSupport()
     {
-        float max = MaxSupport;
         Vector3 position = transform.position;
         if (position.y - Heightmap.GetGroundHeight(position) <= GroundDistance)
         {
-            m_support = max;
+            m_support = MaxSupport;
             return;
         }
         if (m_supportNeighbours == null)
@@ -127,7 +126,7 @@ public class WearNTear : MonoBehaviour
             float passed = other.m_support - (under ? VerticalLoss : HorizontalLoss);
             best = Mathf.Max(best, passed);
         }
-        m_support = Mathf.Clamp(best, 0f, max);
+        m_support = Mathf.Clamp(best, 0f, MaxSupport);
     }
 
     public bool HaveSupport() => m_support >= MinSupport;

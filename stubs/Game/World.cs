@@ -276,8 +276,6 @@ public class ZNetScene : MonoBehaviour
 // Anything that lives and moves: creatures and players.
 public class Character : MonoBehaviour
 {
-    public string m_name = "";
-
     // Bosses are the big fights of each area.
     public bool m_boss;
 

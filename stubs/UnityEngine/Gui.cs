@@ -30,8 +30,6 @@ namespace UnityEngine
             set => currentSkin = value ?? new GUISkin();
         }
 
-        public static void Box(Rect position, string text) => Box(position, text, skin.box);
-
         public static void Box(Rect position, string text, GUIStyle style)
         {
             Drawn.Add(text);

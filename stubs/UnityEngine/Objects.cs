@@ -101,14 +101,6 @@ namespace UnityEngine
             }
         }
 
-        internal static Object FindLive(int instanceId)
-        {
-            lock (registryLock)
-            {
-                return live.TryGetValue(instanceId, out Object found) ? found : null;
-            }
-        }
-
         // Forgets every object and counts them all as destroyed, without running OnDestroy.
         internal static void ForgetAll()
         {
@@ -157,12 +149,6 @@ namespace UnityEngine
                 found.Add(match);
             }
             return found.ToArray();
-        }
-
-        public static T FindFirstObjectByType<T>() where T : Object
-        {
-            T[] found = FindObjectsByType<T>(FindObjectsSortMode.InstanceID);
-            return found.Length > 0 ? found[0] : null;
         }
 
         // ----- Destroying -----
@@ -351,8 +337,6 @@ namespace UnityEngine
 
         public bool CompareTag(string other) => tag == other;
 
-        public bool activeSelf => active;
-
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
@@ -405,25 +389,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            var found = new List<T>();
-            foreach (Component component in components)
-            {
-                if (component is T match)
-                {
-                    found.Add(match);
-                }
-            }
-            return found.ToArray();
-        }
-
         // Searches this object and its children, depth first. Objects switched off (activeSelf
         // false) are left out with their children unless includeInactive.
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -442,19 +407,6 @@ namespace UnityEngine
         }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
-        public T GetComponentInParent<T>()
-        {
-            for (Transform current = transform; current != null; current = current.parent)
-            {
-                T found = current.gameObject.GetComponent<T>();
-                if (found != null)
-                {
-                    return found;
-                }
-            }
-            return default;
-        }
 
         private void CollectInChildren<T>(List<T> found, bool includeInactive)
         {
@@ -587,13 +539,10 @@ namespace UnityEngine
 
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
-        public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => owner.GetComponentsInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
         public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>(false);
-        public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
 
         internal void Attach(GameObject gameObject)
         {
@@ -674,7 +623,7 @@ namespace UnityEngine
     {
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
         private Transform parentTransform;
@@ -688,22 +637,6 @@ namespace UnityEngine
             get => parentTransform;
             set => SetParent(value, true);
         }
-
-        public Transform root => parentTransform == null ? this : parentTransform.root;
-
-        public Transform Find(string childName)
-        {
-            foreach (Transform child in children)
-            {
-                if (child.name == childName)
-                {
-                    return child;
-                }
-            }
-            return null;
-        }
-
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
@@ -755,10 +688,6 @@ namespace UnityEngine
 
         public Vector3 lossyScale =>
             parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
-
-        public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Matrix4x4 localToWorldMatrix
         {

@@ -52,15 +52,11 @@ namespace UnityEngine
     public class Light : Behaviour
     {
         public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public Color color { get; set; } = Color.white;
     }
 
     public class Renderer : Component
     {
         private Material[] materials = new Material[0];
-
-        public bool enabled { get; set; } = true;
 
         // Copied in and out, as the engine does.
         public Material[] sharedMaterials
@@ -125,12 +121,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh
-        {
-            get => sharedMesh;
-            set => sharedMesh = value;
-        }
     }
 
     public class Mesh : Object
@@ -169,18 +159,6 @@ namespace UnityEngine
 
         public Bounds bounds { get; set; }
 
-        public void SetTriangles(List<int> inTriangles, int submesh) => triangles = inTriangles.ToArray();
-
-        public void SetTriangles(int[] inTriangles, int submesh) => triangles = inTriangles;
-
-        public void Clear()
-        {
-            meshVertices = new Vector3[0];
-            meshTriangles = new int[0];
-            meshUv = new Vector2[0];
-            bounds = default;
-        }
-
         public void RecalculateBounds()
         {
             if (meshVertices.Length == 0)
@@ -212,13 +190,11 @@ namespace UnityEngine
     public struct LOD
     {
         public float screenRelativeTransitionHeight;
-        public float fadeTransitionWidth;
         public Renderer[] renderers;
 
         public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
         {
             this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            fadeTransitionWidth = 0f;
             this.renderers = renderers;
         }
     }
@@ -232,20 +208,14 @@ namespace UnityEngine
         // How long an animated cross fade between levels lasts, for every group.
         public static float crossFadeAnimationDuration { get; set; } = DefaultCrossFadeAnimationDuration;
 
-        public bool enabled { get; set; } = true;
         public float size { get; set; } = 1f;
         public Vector3 localReferencePoint { get; set; }
         public LODFadeMode fadeMode { get; set; }
         public bool animateCrossFading { get; set; }
 
-        // The level ForceLOD asked for; -1 when none is forced.
-        public int forcedLod { get; private set; } = -1;
-
         public LOD[] GetLODs() => CopyOf(lods);
 
         public void SetLODs(LOD[] levels) => lods = CopyOf(levels ?? new LOD[0]);
-
-        public void ForceLOD(int index) => forcedLod = index;
 
         // Fits the reference point and size to the renderers of every level.
         public void RecalculateBounds()
@@ -317,30 +287,16 @@ namespace UnityEngine
         public virtual int height { get; set; }
     }
 
-    public enum TextureFormat
-    {
-        Alpha8 = 1,
-        RGB24 = 3,
-        RGBA32 = 4,
-    }
-
     public class Texture2D : Texture
     {
         private readonly Color[] pixels;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false)
-        {
-        }
-
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
+        public Texture2D(int width, int height)
         {
             base.width = width;
             base.height = height;
-            format = textureFormat;
             pixels = new Color[Math.Max(0, width * height)];
         }
-
-        public TextureFormat format { get; }
 
         // How many times the pixels were uploaded to the graphics card.
         public int ApplyCount;
@@ -370,9 +326,7 @@ namespace UnityEngine
         public static bool fog { get; set; }
         public static FogMode fogMode { get; set; }
         public static float fogDensity { get; set; }
-        public static float fogStartDistance { get; set; }
         public static float fogEndDistance { get; set; }
-        public static Color fogColor { get; set; }
 
         static RenderSettings() => Reset();
 
@@ -381,9 +335,7 @@ namespace UnityEngine
             fog = false;
             fogMode = FogMode.ExponentialSquared;
             fogDensity = 0.01f;
-            fogStartDistance = 0f;
             fogEndDistance = 300f;
-            fogColor = Color.gray;
         }
     }
 
@@ -405,12 +357,6 @@ namespace UnityEngine
     public struct LayerMask
     {
         private static readonly string[] names = CreateNames();
-
-        public int value;
-
-        public static implicit operator int(LayerMask mask) => mask.value;
-
-        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
 
         private static string[] CreateNames()
         {
