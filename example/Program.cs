@@ -12,7 +12,6 @@ using Object = UnityEngine.Object;
 
 public static class Program
 {
-    private const float FrameSeconds = 1f / 60f;
     private const int FramesPerLine = 60;
 
     public static void Main(string[] installedMods)
@@ -63,6 +62,8 @@ public static class Program
 // console.
 public sealed class World
 {
+    private const float FrameSeconds = 1f / 60f;
+
     public GameObject Root;
     public GameObject Prefabs;
     public Camera Camera;
@@ -153,7 +154,7 @@ public sealed class World
         return prefab;
     }
 
-    public void Frames(int count, float seconds = 1f / 60f)
+    public void Frames(int count, float seconds = FrameSeconds)
     {
         for (int i = 0; i < count; i++)
         {
@@ -165,7 +166,7 @@ public sealed class World
     public void Press(KeyCode key)
     {
         Input.Press(key);
-        EngineLoop.RunFrame(1f / 60f);
+        EngineLoop.RunFrame(FrameSeconds);
     }
 
     // Types a line into the console and gives back what it wrote.
