@@ -135,7 +135,7 @@ public class CacheFeatureTests : PluginTest
         Grow();
         List<string> throughCache = Grass();
 
-        Features.Find("grass").Enabled.Value = false;
+        Switch("grass", false);
         World.Clutter.ClearAll();
         Grow();
         Assert.Equal(Grass(), throughCache);
@@ -405,7 +405,7 @@ public class CacheFeatureTests : PluginTest
     public void SettledPieceStopsCheckingItsSupport(bool enabled)
     {
         Load();
-        Features.Find("structures").Enabled.Value = enabled;
+        Switch("structures", enabled);
         WearNTear piece = Piece(200f, 200f);
         Checks(6); // five unchanged: settled
 
@@ -509,7 +509,7 @@ public class CacheFeatureTests : PluginTest
     public void ExploringUploadsTheFogAtMostOncePerInterval(bool enabled, int uploads)
     {
         Load();
-        Features.Find("minimap").Enabled.Value = enabled;
+        Switch("minimap", enabled);
         int before = Fog.ApplyCount;
 
         Explore(55); // 5.5 s: two intervals begun

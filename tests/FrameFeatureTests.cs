@@ -13,9 +13,7 @@ namespace PerformantWorld.Tests;
 // and fade in, each working on the stand-ins as the game and the engine drive them.
 public class FrameFeatureTests : PluginTest
 {
-    private static void Switch(string feature, bool on) => Features.Find(feature).Enabled.Value = on;
-
-    // ----- 15. Light flicker -----
+    // ----- Light flicker -----
 
     [Fact]
     public void FarLightStopsFlickering()
@@ -51,7 +49,7 @@ public class FrameFeatureTests : PluginTest
         Assert.Equal(2f, Private<float>(light, "m_time"), 0.01f);
     }
 
-    // ----- 16. Resting smoke -----
+    // ----- Resting smoke -----
 
     private static Smoke Puff(float drift, bool gravity)
     {
@@ -109,7 +107,7 @@ public class FrameFeatureTests : PluginTest
         Assert.True(body.linearVelocity.y > 0f);
     }
 
-    // ----- 17. Far AI -----
+    // ----- Far AI -----
 
     private BaseAI Creature(string prefab, float x) =>
         World.Scene.CreateObject(new ZDO(prefab, new Vector3(x, 0f, 0f))).GetComponent<BaseAI>();
@@ -173,7 +171,7 @@ public class FrameFeatureTests : PluginTest
         Assert.Equal(0.4f, boar.GetTimeSinceHurt(), 0.001f);
     }
 
-    // ----- 18. Smooth loading -----
+    // ----- Smooth loading -----
 
     // Objects the game's own loop makes in one frame with that many waiting.
     private int CreatedInOneFrameOf(int waiting)
@@ -222,7 +220,7 @@ public class FrameFeatureTests : PluginTest
         Assert.Equal(20, CreatedInOneFrameOf(1000));
     }
 
-    // ----- 19. GPU instancing -----
+    // ----- GPU instancing -----
 
     private List<Material> PrefabMaterials() =>
         World.Scene.m_prefabs.SelectMany(prefab => prefab.GetComponent<MeshRenderer>().sharedMaterials).ToList();
@@ -255,7 +253,7 @@ public class FrameFeatureTests : PluginTest
             material => Assert.False(material.enableInstancing));
     }
 
-    // ----- 20. Fog culling -----
+    // ----- Fog culling -----
 
     private static readonly string[] CutLayers =
     {
@@ -349,7 +347,7 @@ public class FrameFeatureTests : PluginTest
         Assert.Equal(300f, QualitySettings.shadowDistance);
     }
 
-    // ----- 21. Fade in -----
+    // ----- Fade in -----
 
     [Fact]
     public void FarObjectFadesInThenTheFadeGoes()

@@ -161,7 +161,7 @@ public class OverlayTests : PluginTest
         var harmony = new Harmony(PerformantWorldPlugin.Guid);
         harmony.Patch(AccessTools.Method(typeof(GpuInstancing), nameof(GpuInstancing.Sync)),
             prefix: new HarmonyMethod(typeof(OverlayTests), nameof(Throw)));
-        Features.Find("instancing").Enabled.Value = true;
+        Switch("instancing", true);
 
         World.Frames(2);
 

@@ -59,6 +59,8 @@ public abstract class PluginTest : IDisposable
         return World;
     }
 
+    protected static void Switch(string feature, bool on) => Features.Find(feature).Enabled.Value = on;
+
     protected static void SetStatic(Type type, string field, object value) =>
         AccessTools.Field(type, field).SetValue(null, value);
 
