@@ -46,24 +46,15 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
-        public Type ValueType { get; }
-
         // The nearest acceptable value.
         public abstract object Clamp(object value);
-
-        public abstract bool IsValid(object value);
 
         public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0)
             {
@@ -88,8 +79,6 @@ namespace BepInEx.Configuration
             }
             return value;
         }
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
 
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + ConfigValues.ToText(MinValue, typeof(T)) + " to " +
@@ -187,10 +176,6 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, string> unbound = new Dictionary<ConfigDefinition, string>();
         private readonly List<ConfigDefinition> unboundOrder = new List<ConfigDefinition>();
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -208,14 +193,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
 
         public bool SaveOnConfigSet { get; set; } = true;
-
-        public int Count => entries.Count;
-
-        public ConfigEntryBase this[ConfigDefinition key] => entries[key];
-
-        public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
-
-        public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));

@@ -60,10 +60,6 @@ namespace BepInEx
         }
 
         public BepInPlugin Metadata { get; }
-
-        public BaseUnityPlugin Instance { get; internal set; }
-
-        public override string ToString() => Metadata.Name + " " + Metadata.Version;
     }
 
     // Where the loader keeps its files. The config folder can be pointed elsewhere, as tests do.
@@ -116,8 +112,7 @@ namespace BepInEx.Bootstrap
             {
                 managerObject = new GameObject("BepInEx_Manager");
             }
-            info.Instance = (BaseUnityPlugin)managerObject.AddComponent(pluginType);
-            return info.Instance;
+            return (BaseUnityPlugin)managerObject.AddComponent(pluginType);
         }
 
         internal static PluginInfo InfoOf(Type pluginType)

@@ -83,7 +83,6 @@ namespace UnityEngine
             alignment = other.alignment;
             fontSize = other.fontSize;
             richText = other.richText;
-            wordWrap = other.wordWrap;
             padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
             normal = new GUIStyleState { textColor = other.normal.textColor };
         }
@@ -91,7 +90,6 @@ namespace UnityEngine
         public TextAnchor alignment { get; set; }
         public int fontSize { get; set; }
         public bool richText { get; set; }
-        public bool wordWrap { get; set; }
         public RectOffset padding { get; set; } = new RectOffset();
         public GUIStyleState normal { get; set; } = new GUIStyleState();
 
@@ -119,10 +117,6 @@ namespace UnityEngine
 
     public sealed class GUIContent
     {
-        public GUIContent()
-        {
-        }
-
         public GUIContent(string text)
         {
             this.text = text;

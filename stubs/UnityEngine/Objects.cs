@@ -173,27 +173,6 @@ namespace UnityEngine
 
         // ----- Cloning -----
 
-        public static T Instantiate<T>(T original) where T : Object =>
-            (T)CloneOf(original, clone => clone.CopyWorldPlacement(original));
-
-        // Keeps the original's local placement under the new parent.
-        public static T Instantiate<T>(T original, Transform parent) where T : Object =>
-            Instantiate(original, parent, false);
-
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object =>
-            (T)CloneOf(original, clone =>
-            {
-                if (instantiateInWorldSpace)
-                {
-                    clone.CopyWorldPlacement(original);
-                    clone.SetParent(parent, true);
-                }
-                else
-                {
-                    clone.SetParent(parent, false);
-                }
-            });
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             Instantiate(original, position, rotation, null);
 
@@ -216,12 +195,6 @@ namespace UnityEngine
                 throw new ArgumentException("The Object you want to instantiate is null.");
             }
             GameObject sourceRoot = original as GameObject ?? (original as Component)?.gameObject;
-            if (ReferenceEquals(sourceRoot, null))
-            {
-                Object copy = original.ShallowCopy();
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
             var copies = new Dictionary<Object, Object>();
             GameObject rootCopy = GameObject.CloneTree(sourceRoot, copies);
             rootCopy.name = sourceRoot.name + "(Clone)";
@@ -266,13 +239,7 @@ namespace UnityEngine
                     field.SetValue(copy, Activator.CreateInstance(value.GetType(), value));
                 }
             }
-            copy.AfterShallowCopy();
             return copy;
-        }
-
-        // For a type keeping other collections that a copy must not share.
-        internal virtual void AfterShallowCopy()
-        {
         }
 
         private static readonly Dictionary<Type, List<FieldInfo>> fieldsByType = new Dictionary<Type, List<FieldInfo>>();
@@ -731,17 +698,6 @@ namespace UnityEngine
             localPosition = source.localPosition;
             localRotation = source.localRotation;
             localScale = source.localScale;
-        }
-
-        internal void CopyWorldPlacement(Object original)
-        {
-            Transform source = (original as GameObject)?.transform ?? (original as Component)?.transform;
-            if (source == null)
-            {
-                return;
-            }
-            position = source.position;
-            rotation = source.rotation;
         }
 
         private static Vector3 Divide(Vector3 a, Vector3 b) => new Vector3(

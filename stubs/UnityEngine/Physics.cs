@@ -9,9 +9,6 @@ namespace UnityEngine
     {
         private static readonly List<int> baked = new List<int>();
 
-        public static void BakeMesh(int meshID, bool convex) =>
-            BakeMesh(meshID, convex, MeshCollider.DefaultCookingOptions);
-
         // Prepares a mesh for collision, as the physics engine would; here the id is recorded.
         public static void BakeMesh(int meshID, bool convex, MeshColliderCookingOptions cookingOptions)
         {
@@ -42,7 +39,6 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
     }
 
     public class MeshCollider : Collider
@@ -52,7 +48,6 @@ namespace UnityEngine
             MeshColliderCookingOptions.WeldColocatedVertices | MeshColliderCookingOptions.UseFastMidphase;
 
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         public MeshColliderCookingOptions cookingOptions { get; set; } = DefaultCookingOptions;
     }
 

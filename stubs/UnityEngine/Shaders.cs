@@ -21,19 +21,6 @@ namespace UnityEngine
             this.properties = properties != null ? ((string, ShaderPropertyType)[])properties.Clone() : NoProperties;
         }
 
-        // The first live shader of that name.
-        public static Shader Find(string name)
-        {
-            foreach (Shader shader in FindObjectsByType<Shader>(FindObjectsSortMode.InstanceID))
-            {
-                if (shader.name == name)
-                {
-                    return shader;
-                }
-            }
-            return null;
-        }
-
         public LocalKeywordSpace keywordSpace => new LocalKeywordSpace(keywords);
 
         public int GetPropertyCount() => properties.Length;
@@ -45,27 +32,15 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        private Dictionary<string, float> floats = new Dictionary<string, float>();
-        private Dictionary<string, Color> colors = new Dictionary<string, Color>();
-        private Dictionary<string, Vector4> vectors = new Dictionary<string, Vector4>();
-        private Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
+        private readonly Dictionary<string, float> floats = new Dictionary<string, float>();
+        private readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
+        private readonly Dictionary<string, Vector4> vectors = new Dictionary<string, Vector4>();
+        private readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
 
         public Material(Shader shader)
         {
             this.shader = shader;
             name = shader != null ? shader.name : "";
-        }
-
-        // A copy with the same shader and property values.
-        public Material(Material source)
-        {
-            shader = source.shader;
-            name = source.name;
-            enableInstancing = source.enableInstancing;
-            floats = new Dictionary<string, float>(source.floats);
-            colors = new Dictionary<string, Color>(source.colors);
-            vectors = new Dictionary<string, Vector4>(source.vectors);
-            textures = new Dictionary<string, Texture>(source.textures);
         }
 
         public Shader shader { get; set; }
@@ -79,14 +54,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => colors[name] = value;
         public Vector4 GetVector(string name) => vectors.TryGetValue(name, out Vector4 value) ? value : Vector4.zero;
         public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture value) ? value : null;
-
-        internal override void AfterShallowCopy()
-        {
-            floats = new Dictionary<string, float>(floats);
-            colors = new Dictionary<string, Color>(colors);
-            vectors = new Dictionary<string, Vector4>(vectors);
-            textures = new Dictionary<string, Texture>(textures);
-        }
     }
 }
 
@@ -114,18 +81,15 @@ namespace UnityEngine.Rendering
 
         // A keyword the shader doesn't declare comes back not valid.
         public LocalKeyword FindKeyword(string name) =>
-            new LocalKeyword(name, declared != null && declared.Contains(name));
+            new LocalKeyword(declared != null && declared.Contains(name));
     }
 
     public readonly struct LocalKeyword
     {
-        internal LocalKeyword(string name, bool isValid)
+        internal LocalKeyword(bool isValid)
         {
-            this.name = name;
             this.isValid = isValid;
         }
-
-        public string name { get; }
 
         public bool isValid { get; }
     }
